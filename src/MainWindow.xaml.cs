@@ -3194,6 +3194,7 @@ public sealed partial class MainWindow
             Process.Start(new ProcessStartInfo
             {
                 FileName = processPath,
+                Arguments = App.ElevatedRestartArgument,
                 UseShellExecute = true,
                 Verb = "runas",
             });

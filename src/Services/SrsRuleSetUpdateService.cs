@@ -4,8 +4,8 @@ namespace selrodor.Services;
 
 public sealed class SrsRuleSetUpdateService
 {
-    private const string GeositeCnUrl = "https://raw.githubusercontent.com/MetaCubeX/meta-rules-dat/sing/geo/geosite/cn.srs";
-    private const string GeoipCnUrl = "https://raw.githubusercontent.com/MetaCubeX/meta-rules-dat/sing/geo/geoip/cn.srs";
+    private const string RulesBaseUrl = "https://raw.githubusercontent.com/MetaCubeX/meta-rules-dat/sing/geo";
+    private const string RulesBaseUrlEnvironmentVariable = "SELRODOR_RULES_BASE_URL";
     private static readonly HttpClient HttpClient = new()
     {
         Timeout = TimeSpan.FromSeconds(30),
@@ -29,8 +29,10 @@ public sealed class SrsRuleSetUpdateService
         {
             // Both lists are fully downloaded before either live file is touched, so a network
             // failure leaves the current pair intact.
-            await DownloadFileAsync(GeositeCnUrl, geositeTempPath);
-            await DownloadFileAsync(GeoipCnUrl, geoipTempPath);
+            // The environment setting replaces the common base of the two addresses.
+            var rulesBaseUrl = Environment.GetEnvironmentVariable(RulesBaseUrlEnvironmentVariable)?.TrimEnd('/') ?? RulesBaseUrl;
+            await DownloadFileAsync($"{rulesBaseUrl}/geosite/cn.srs", geositeTempPath);
+            await DownloadFileAsync($"{rulesBaseUrl}/geoip/cn.srs", geoipTempPath);
 
             ReplaceRuleSetFiles(
                 geositeTempPath,

@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.NetworkInformation;
+using System.Text;
 using System.Text.Json;
 
 namespace selrodor.Api;
@@ -86,7 +87,8 @@ public sealed class ApiClient
 
         if (body is not null)
         {
-            request.Content = JsonContent.Create(body, body.GetType(), options: JsonSerializerOptions);
+            // Serialised up front, so the request carries a Content-Length rather than a chunked body.
+            request.Content = new StringContent(JsonSerializer.Serialize(body, body.GetType(), JsonSerializerOptions), Encoding.UTF8, "application/json");
         }
 
         return request;

@@ -1,5 +1,7 @@
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace selrodor.Services;
@@ -33,7 +35,8 @@ public sealed class ClashRouteService
 
     public async Task SetModeAsync(string routeMode)
     {
-        using var response = await _httpClient.PatchAsJsonAsync("/configs", new { mode = routeMode });
+        using var content = new StringContent(JsonSerializer.Serialize(new { mode = routeMode }), Encoding.UTF8, "application/json");
+        using var response = await _httpClient.PatchAsync("/configs", content);
         response.EnsureSuccessStatusCode();
     }
 

@@ -3194,7 +3194,7 @@ public sealed partial class MainWindow
             Process.Start(new ProcessStartInfo
             {
                 FileName = processPath,
-                Arguments = App.ElevatedRestartArgument,
+                Arguments = Program.ElevatedRestartArgument,
                 UseShellExecute = true,
                 Verb = "runas",
             });

@@ -1,8 +1,7 @@
 // Stand-in for what the WinUI XAML compiler generates from src/MainWindow.xaml and src/App.xaml:
-// the x:Name fields, InitializeComponent and the generated Main. That compiler only runs on
-// Windows, so src/selrodor.csproj compiles this file instead on other systems; it builds the same
-// tree as the markup in code.
-using Microsoft.UI.Dispatching;
+// the x:Name fields and InitializeComponent (the app has its own Main, src/Program.cs). That
+// compiler only runs on Windows, so src/selrodor.csproj compiles this file instead on other
+// systems; it builds the same tree as the markup in code.
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
@@ -32,20 +31,5 @@ public partial class App
     private void InitializeComponent()
     {
         Resources.MergedDictionaries.Add(new XamlControlsResources());
-    }
-}
-
-public static class Program
-{
-    [STAThread]
-    private static void Main(string[] args)
-    {
-        WinRT.ComWrappersSupport.InitializeComWrappers();
-        Application.Start(callbackParams =>
-        {
-            SynchronizationContext.SetSynchronizationContext(
-                new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
-            _ = new App();
-        });
     }
 }

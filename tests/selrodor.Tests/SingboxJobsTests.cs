@@ -116,6 +116,16 @@ public class SingboxJobsTests : IAsyncLifetime
         Assert.True(await _processService.StopAsync());
     }
 
+    [Theory]
+    [InlineData(" Rule ", "rule")]
+    [InlineData("GLOBAL", "global")]
+    [InlineData("direct", "")]
+    [InlineData(null, "")]
+    public void RouteModesAreNormalisedWhateverTheCase(string? stored, string expected)
+    {
+        Assert.Equal(expected, ClashRouteService.NormalizeRouteMode(stored));
+    }
+
     /// <summary>
     /// What ConnectVpnAsync and SwitchConnectedNodeAsync do once the server has answered.
     /// </summary>

@@ -16,6 +16,7 @@ public sealed class ApiClient
 {
     private const string DefaultBaseUrl = "https://api.app-site.example";
     private const string BaseUrlEnvironmentVariable = "SELRODOR_API_BASE_URL";
+    private const string EmptyDataMessage = "服务端返回的数据为空。";
     private static readonly JsonSerializerOptions JsonSerializerOptions = new(JsonSerializerDefaults.Web);
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(20);
 
@@ -59,7 +60,7 @@ public sealed class ApiClient
             throw new ApiException(envelope.Message ?? string.Empty);
         }
 
-        return envelope.Data ?? throw new ApiException("服务端返回的数据为空。");
+        return envelope.Data ?? throw new ApiException(EmptyDataMessage);
     }
 
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
@@ -114,7 +115,7 @@ public sealed class ApiClient
 
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<T>(JsonSerializerOptions, cancellationToken)
-               ?? throw new ApiException("服务端返回的数据为空。");
+               ?? throw new ApiException(EmptyDataMessage);
     }
 
     private sealed class ApiResponse<T>

@@ -60,8 +60,8 @@ public sealed class TrayIconService : IDisposable
         }
         catch
         {
-            // Without a tray icon, closing the window exits the app instead of hiding it.
-            _trayIcon = null;
+            // _trayIcon stays null: without a tray icon, closing the window exits the app
+            // instead of hiding it.
         }
     }
 

@@ -41,6 +41,7 @@ def listen_mixed(config):
         fail('initialize inbound: missing inbound "mixed-in"')
     address = (inbound.get("listen", "127.0.0.1"), int(inbound.get("listen_port", 0)))
     listener = socket.socket(socket.AF_INET, socket.SOCK_STREAM)
+    listener.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
     try:
         listener.bind(address)
     except OSError as error:

@@ -60,6 +60,7 @@ public class SingboxJobsTests : IAsyncLifetime
     public async Task SwitchRestartsSingboxOnTheOtherNode()
     {
         await ConnectAsync(TokyoOutbound);
+        Assert.True(TestSupport.IsListening(_settings.ProxyPort));
 
         Assert.True(await _processService.StopAsync());
         var runtimeConfigPath = await ConnectAsync(SingaporeOutbound);

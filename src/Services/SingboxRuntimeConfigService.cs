@@ -69,9 +69,9 @@ public sealed class SingboxRuntimeConfigService
             throw new InvalidOperationException("服务端未返回有效的节点配置。");
         }
 
-        // The server node takes the template's "proxy" slot. It gets that tag unless it already
-        // has its own tag.
-        if (runtimeProxyNode is JsonObject proxyObj && proxyObj["tag"] is null)
+        // The server node takes the template's "proxy" slot. It always gets that tag, since the
+        // template's rules name the outbound by it.
+        if (runtimeProxyNode is JsonObject proxyObj)
         {
             proxyObj["tag"] = "proxy";
         }

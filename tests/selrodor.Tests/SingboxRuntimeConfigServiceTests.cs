@@ -68,9 +68,24 @@ public class SingboxRuntimeConfigServiceTests
         Assert.Null(DomainSuffixes(root["dns"]!["rules"]!.AsArray(), "server", "proxyDns"));
     }
 
-    private static JsonObject Build(AppSettings settings)
+    [Fact]
+    public void ANodeWithItsOwnTagStillTakesTheProxySlotTheRulesName()
     {
-        var path = new SingboxRuntimeConfigService().BuildRuntimeConfig(NodeOutbound, settings);
+        var node = NodeOutbound.DeepClone();
+        node["tag"] = "tokyo-1";
+        var root = Build(new AppSettings(), node);
+
+        var tags = root["outbounds"]!.AsArray().Select(outbound => outbound!["tag"]!.GetValue<string>()).ToList();
+        Assert.Equal(["proxy", "direct"], tags);
+        Assert.Equal("tokyo-1.node.example", Outbound(root, "proxy")["server"]!.GetValue<string>());
+        var route = root["route"]!;
+        Assert.All(route["rules"]!.AsArray().Where(rule => rule!["outbound"] is not null), rule => Assert.Contains(rule!["outbound"]!.GetValue<string>(), tags));
+        Assert.Contains(route["final"]!.GetValue<string>(), tags);
+    }
+
+    private static JsonObject Build(AppSettings settings, JsonNode? node = null)
+    {
+        var path = new SingboxRuntimeConfigService().BuildRuntimeConfig(node ?? NodeOutbound, settings);
         return JsonNode.Parse(File.ReadAllText(path))!.AsObject();
     }
 

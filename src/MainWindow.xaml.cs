@@ -1543,13 +1543,11 @@ public sealed partial class MainWindow
 
         // Returns the subtitle TextBlock that CreateStackPanel built, so callers can update the
         // text later. A detached block is returned only if that layout changes.
-        var subtitleTextBlockReference = ((content.Children[0] as StackPanel)?.Children.Count > 1
+        subtitleTextBlock = ((content.Children[0] as StackPanel)?.Children.Count > 1
                 ? (content.Children[0] as StackPanel)!.Children[1] as TextBlock
                 : null)
             ?? new TextBlock { Text = subtitle };
 
-        // For the caller.
-        subtitleTextBlock = subtitleTextBlockReference;
         button.Content = content;
         // The finished row.
         return button;
